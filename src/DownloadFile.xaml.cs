@@ -15,7 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
-using AppManager.Model.DataModels;
+using static AppManager.Model.DataModels;
 using AppManager.Services;
 using static AppManager.Model.DataModels.ProductCatalog;
 
