@@ -1,3 +1,4 @@
+using AppManager.Model;
 using AppManager.Services;
 using System;
 using System.Windows;
@@ -24,6 +25,17 @@ namespace AppManager
             {
 
             }
+            // Asks for this device's access token once the window is open; other codes and a
+            // null answer leave AuthorizationToken as it is.
+            Loaded += async (s, e) =>
+            {
+                if (networkService == null) return;
+                var response = await networkService.RequestAuthToken(new DataModels.AuthTokenRequest { machine_id = IdentifierHelper.GetDeviceId() });
+                if (response?.Code == 200)
+                {
+                    NetworkService.AuthorizationToken = response.AuthToken;
+                }
+            };
         }
 
         private void lblCancel_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
