@@ -414,6 +414,7 @@ namespace AppManager
                     // Update status text with software name
                     string softwareName = $"{selectedSoftware.ProductName} {selectedSoftware.Version}";
                     downloadStatus.Text = $"Please wait while {softwareName} is being downloaded...";
+                    CreateSvIniFile(textName.Text, textPhone.Text, textEmail.Text);
                     bool downloadSuccess = await DownloadFileAsync(DownloadUrl, SavePath);
                     if (downloadSuccess)
                     {
@@ -531,6 +532,7 @@ namespace AppManager
                         client.Headers.Add("access-token", AccessTokenMain);
                         client.Headers.Add("User-Agent", "AppManager/2.0 (Windows NT 10.0; Win64; x64) .NET/4.7.2");
                         client.Headers.Add("Accept", "*/*");
+                        cancellationTokenSource.Token.Register(client.CancelAsync);
 
                         string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".tmp");
                         var tcs = new TaskCompletionSource<bool>();
@@ -612,9 +614,8 @@ namespace AppManager
                                 throw new System.TimeoutException("Download timed out after 30 minutes");
                             }
 
-                            await tcs.Task;
+                            return await tcs.Task;
                         }
-                        return true;
                     }
                     catch (Exception ex)
                     {
