@@ -9,7 +9,6 @@ using System.Text.Json;
 var app = WebApplication.CreateBuilder(args).Build();
 
 var tokensByMachine = new ConcurrentDictionary<string, string>();
-var issuedTokens = new ConcurrentDictionary<string, bool>();
 var usersBySerialKey = new ConcurrentDictionary<string, object>();
 string dataFolder = AppContext.BaseDirectory;
 var catalog = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(Path.Combine(dataFolder, "catalog.json")));
@@ -22,7 +21,7 @@ string? Field(JsonElement body, string name) =>
         ? value.GetString() : null;
 
 bool Authorized(HttpRequest request) =>
-    issuedTokens.ContainsKey(request.Headers["access-token"].ToString());
+    tokensByMachine.Values.Contains(request.Headers["access-token"].ToString());
 
 app.MapPost("/api/get-access-token", (JsonElement body) =>
 {
@@ -32,7 +31,6 @@ app.MapPost("/api/get-access-token", (JsonElement body) =>
         return Answer(400, "machine_id is required");
     }
     string token = tokensByMachine.GetOrAdd(machineId, _ => Guid.NewGuid().ToString("N"));
-    issuedTokens[token] = true;
     return Answer(200, "Access token issued", token);
 });
 
