@@ -80,12 +80,12 @@ namespace AppManager
             comSoftware.Items.Clear();
             if (cmbContry.SelectedValue?.ToString().Contains("United States") ?? false)
             {
-                var uri = new Uri("pack://application:,,/Images/US.png");
+                var uri = new Uri("pack://application:,,,/Images/US.png");
                 image2.Source = new BitmapImage(uri);
             }
             else if (cmbContry.SelectedValue?.ToString().Contains("Canada") ?? false)
             {
-                var uri = new Uri("pack://application:,,/Images/canada.png");
+                var uri = new Uri("pack://application:,,,/Images/canada.png");
                 image2.Source = new BitmapImage(uri);
             }
             foreach (var item in SoftwareList.Where(x => x.Country == cmbContry.SelectedValue?.ToString()?.Trim()).Select(x => x.ProductName).Distinct().ToList())
@@ -254,7 +254,7 @@ namespace AppManager
                             bool existingRegistration = await TryGetExistingRegistration();
                             if (existingRegistration)
                             {
-                                return new { Code = 200, Message = "User already exist", Response = new { AccessToken = AccessTokenMain, UserTokenId = "" } };
+                                return new { Code = 200, Message = "User already exist", Response = (object)null };
                             }
                         }
 
@@ -280,7 +280,7 @@ namespace AppManager
                         bool existingRegistration = await TryGetExistingRegistration();
                         if (existingRegistration)
                         {
-                            return new { Code = 200, Message = "User already exist", Response = new { AccessToken = AccessTokenMain, UserTokenId = "" } };
+                            return new { Code = 200, Message = "User already exist", Response = (object)null };
                         }
                     }
 

@@ -18,14 +18,14 @@ namespace AppManager
                 // Canada image, and only null gets UNK.
                 if((value as string).Contains("United States"))
                 {
-                    return new BitmapImage(new Uri("pack://application:,,/Images/US.png"));
+                    return new BitmapImage(new Uri("pack://application:,,,/Images/US.png"));
                 }
                 else
                 {
-                    return new BitmapImage(new Uri("pack://application:,,/Images/Canada.png"));
+                    return new BitmapImage(new Uri("pack://application:,,,/Images/Canada.png"));
                 }
             }
-            return new BitmapImage(new Uri("pack://application:,,/Images/UNK.png"));
+            return new BitmapImage(new Uri("pack://application:,,,/Images/UNK.png"));
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
