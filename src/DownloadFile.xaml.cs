@@ -507,7 +507,7 @@ namespace AppManager
                 // Try to enable TLS 1.3 if available on the system
                 try
                 {
-                    ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288; // SecurityProtocolType.Tls13
+                    ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
                 }
                 catch { }
 #pragma warning restore SYSLIB0039
@@ -606,7 +606,7 @@ namespace AppManager
                         // Wait for download with timeout
                         using (var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(30)))
                         {
-                            var completedTask = await Task.WhenAny(tcs.Task, Task.Delay(-1, timeoutCts.Token));
+                            var completedTask = await Task.WhenAny(tcs.Task, Task.Delay(Timeout.Infinite, timeoutCts.Token));
 
                             if (completedTask != tcs.Task)
                             {

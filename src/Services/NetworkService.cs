@@ -82,7 +82,7 @@ namespace AppManager.Services
                 try
                 {
                     // Try to enable TLS 1.3 if available
-                    ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288;
+                    ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
                 }
                 catch { } // Ignore if TLS 1.3 not available
 
