@@ -148,15 +148,15 @@ namespace AppManager
         {
             try
             {
-                string podsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AppManager");
-                string configPath = Path.Combine(podsPath, "device_config.json");
-                string newConfigPath = Path.Combine(podsPath, "sv.ini");
+                string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AppManager");
+                string configPath = Path.Combine(appDataPath, "device_config.json");
+                string svIniPath = Path.Combine(appDataPath, "sv.ini");
 
                 if (File.Exists(configPath))
                 {
-                    if (File.Exists(newConfigPath))
+                    if (File.Exists(svIniPath))
                     {
-                        var existingConfig = JsonConvert.DeserializeObject<SaveConfig>(File.ReadAllText(newConfigPath));
+                        var existingConfig = JsonConvert.DeserializeObject<SaveConfig>(File.ReadAllText(svIniPath));
                         if (existingConfig != null && !string.IsNullOrEmpty(existingConfig.AccessToken)) return true;
                     }
                     return await TryGetExistingRegistration();
@@ -212,16 +212,16 @@ namespace AppManager
         {
             try
             {
-                string podsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AppManager");
-                if (!Directory.Exists(podsPath)) Directory.CreateDirectory(podsPath);
-                string newConfigPath = Path.Combine(podsPath, "sv.ini");
+                string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AppManager");
+                if (!Directory.Exists(appDataPath)) Directory.CreateDirectory(appDataPath);
+                string svIniPath = Path.Combine(appDataPath, "sv.ini");
                 string newJsonData = JsonConvert.SerializeObject(new SaveConfig
                 {
                     AccessToken = response.Response.AccessToken,
                     UserToken = response.Response.UserTokenId,
                     DeviceId = IdentifierHelper.GetDeviceId()
                 }, Formatting.Indented);
-                File.WriteAllText(newConfigPath, newJsonData);
+                File.WriteAllText(svIniPath, newJsonData);
             }
             catch (Exception ex)
             {
